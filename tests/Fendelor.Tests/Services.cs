@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Amazon;
+using Amazon.Runtime;
+using Amazon.S3;
+using Fendelor.Plugin.Services;
+using Xunit;
+
+namespace Fendelor.Tests {
+    /// <summary>
+    /// Starts moto_server and the server replacement on free loopback ports and points the
+    /// library at them; ends both at the end.
+    /// </summary>
+    public class Services : IDisposable {
+        public const string Email = "ana@example.com", Password = "secret", UserName = "Ana Souza", Bucket = "upload.example";
+        public List<string> ServerLog = new List<string>();
+        public AmazonS3Client S3;
+        Process moto, server;
+
+        public Services() {
+            int motoPort = FreePort(), serverPort = FreePort();
+            Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL_S3", "http://127.0.0.1:" + motoPort);
+            moto = Start("moto_server", "-H 127.0.0.1 -p " + motoPort, motoPort);
+            server = Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FendelorServer.exe") + " " + serverPort, serverPort);
+            SettingsServices.urlBase = "http://127.0.0.1:" + serverPort + "/";
+            SettingsServices.partner_token = "YOUR_PARTNER_TOKEN";
+            SettingsServices.plugin_version = "1.1";
+            S3 = new AmazonS3Client(new BasicAWSCredentials("test", "test"), new AmazonS3Config { RegionEndpoint = RegionEndpoint.USEast1, ForcePathStyle = true });
+        }
+
+        static int FreePort() {
+            TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        Process Start(string fileName, string arguments, int port) {
+            ProcessStartInfo info = new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            Process process = Process.Start(info);
+            process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (ServerLog) ServerLog.Add(e.Data); };
+            process.ErrorDataReceived += (s, e) => { };
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            for (int i = 0; i < 100; i++) {
+                try {
+                    new TcpClient("127.0.0.1", port).Close();
+                    return process;
+                } catch (SocketException) {
+                    Thread.Sleep(200);
+                }
+            }
+            throw new Exception(fileName + " did not start");
+        }
+
+        /// <summary>
+        /// The server's last printed answer to an endpoint.
+        /// </summary>
+        public string LastAnswer(string endpoint) {
+            lock (ServerLog) return ServerLog.Last(line => line.StartsWith(endpoint + " "));
+        }
+
+        public long ObjectSize(string key) {
+            return S3.GetObjectMetadataAsync(Bucket, key).Result.ContentLength;
+        }
+
+        public void Dispose() {
+            server.Kill();
+            moto.Kill();
+        }
+
+        /// <summary>
+        /// Runs an action that opens modal windows (MessageBox) and closes each one from a timer on
+        /// the same thread, answering the texts that they showed.
+        /// </summary>
+        public static List<string> ClosingMessages(Action action) {
+            List<string> texts = new List<string>();
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 }) {
+                timer.Tick += (s, e) => {
+                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) {
+                        FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                        texts.Add(text != null ? (string)text.GetValue(form) : form.Text);
+                        form.Close();
+                    }
+                };
+                timer.Start();
+                action();
+            }
+            return texts;
+        }
+    }
+
+    [CollectionDefinition("Services")]
+    public class ServicesCollection : ICollectionFixture<Services> { }
+}
