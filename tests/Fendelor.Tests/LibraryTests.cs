@@ -46,7 +46,7 @@ namespace Fendelor.Tests {
             Assert.True(LoginServices.Login(Services.Email, Services.Password));
             string ifc = TempFile("model.ifc", 1234), png = TempFile("model.png", 567);
             ModelBucketAccess access = GetModelId("model.ifc", "model.png", "House-3D", "Revit", "2023", "English_USA");
-            var messages = Services.ClosingMessages(() => UploadFileslS3(access, ifc, png));
+            var messages = Services.Modal(() => UploadFileslS3(access, ifc, png));
             Assert.Equal(1234, services.ObjectSize(access.modelPath));
             Assert.Equal(567, services.ObjectSize(access.thumbPath));
             Assert.Contains("\"success\":true", services.LastAnswer("files_uploaded"));
@@ -55,7 +55,7 @@ namespace Fendelor.Tests {
             // A token that is no longer the owner's is refused, and the user told to log in again.
             access = GetModelId("model.ifc", "model.png", "House-3D", "Revit", "2023", "English_USA");
             SettingsServices.currentUser.token = "stale";
-            messages = Services.ClosingMessages(() => UploadFileslS3(access, ifc, png));
+            messages = Services.Modal(() => UploadFileslS3(access, ifc, png));
             Assert.Contains("wrong_user_token", services.LastAnswer("files_uploaded"));
             Assert.Equal("The login is not the same, please make login again and resend.", Assert.Single(messages));
         }
@@ -66,7 +66,7 @@ namespace Fendelor.Tests {
             string ifc = TempFile("old.ifc", 300), png = TempFile("old.png", 40);
             Directory.CreateDirectory(Path.ChangeExtension(ifc, null));
             string modelId = GetModelId("old.ifc", "old.png", "Old-3D", "Revit", "2023", "English_USA").modelId;
-            var messages = Services.ClosingMessages(() => UploadFileslS3(modelId, "old.ifc", ifc, png, true));
+            var messages = Services.Modal(() => UploadFileslS3(modelId, "old.ifc", ifc, png, true));
             string folder = Utilities.GetKeyDate() + modelId + "/";
             Assert.Equal(300, services.ObjectSize(folder + "old.ifc"));
             Assert.Equal(40, services.ObjectSize(folder + "old.png"));

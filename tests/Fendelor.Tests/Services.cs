@@ -78,18 +78,24 @@ namespace Fendelor.Tests {
         }
 
         /// <summary>
-        /// Runs an action that opens modal windows (MessageBox) and closes each one from a timer on
-        /// the same thread, answering the texts that they showed.
+        /// Runs an action that opens modal windows, from a timer on the same thread: each message
+        /// box is closed and its text kept; each other dialog gets the next step, and is closed
+        /// when none is left. Answers the texts of the message boxes.
         /// </summary>
-        public static List<string> ClosingMessages(Action action) {
+        public static List<string> Modal(Action action, params Action<Form>[] steps) {
             List<string> texts = new List<string>();
-            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 100 }) {
+            Queue<Action<Form>> next = new Queue<Action<Form>>(steps);
+            using (System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer { Interval = 200 }) {
                 timer.Tick += (s, e) => {
-                    foreach (Form form in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList()) {
-                        FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-                        texts.Add(text != null ? (string)text.GetValue(form) : form.Text);
-                        form.Close();
+                    Form form = Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Modal);
+                    FieldInfo text = form?.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
+                    if (text != null) {
+                        texts.Add((string)text.GetValue(form));
+                    } else if (form != null && next.Count > 0) {
+                        next.Dequeue()(form);
+                        return;
                     }
+                    form?.Close();
                 };
                 timer.Start();
                 action();

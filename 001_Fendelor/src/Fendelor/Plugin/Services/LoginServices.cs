@@ -157,11 +157,18 @@ namespace Fendelor.Plugin.Services
         /// </summary>
         public static bool HasToken()
         {
-            if (SettingsServices.currentUser.token == null)
+            try
+            {
+                if (SettingsServices.currentUser.token == null)
+                {
+                    return false;
+                }
+                return true;
+            }
+            catch
             {
                 return false;
             }
-            return true;
         }
 
         /// <summary>
