@@ -49,14 +49,14 @@ namespace Fendelor.Tests {
             var messages = Services.Modal(() => UploadFileslS3(access, ifc, png));
             Assert.Equal(1234, services.ObjectSize(access.modelPath));
             Assert.Equal(567, services.ObjectSize(access.thumbPath));
-            Assert.Contains("\"success\":true", services.LastAnswer("files_uploaded"));
+            Assert.True((bool)services.LastAnswer("files_uploaded")["success_feedback"]["success"]);
             Assert.StartsWith("Your project was successfully uploaded!", Assert.Single(messages));
 
             // A token that is no longer the owner's is refused, and the user told to log in again.
             access = GetModelId("model.ifc", "model.png", "House-3D", "Revit", "2023", "English_USA");
             SettingsServices.currentUser.token = "stale";
             messages = Services.Modal(() => UploadFileslS3(access, ifc, png));
-            Assert.Contains("wrong_user_token", services.LastAnswer("files_uploaded"));
+            Assert.Equal("wrong_user_token", (string)services.LastAnswer("files_uploaded")["success_feedback"]["message"]);
             Assert.Equal("The login is not the same, please make login again and resend.", Assert.Single(messages));
         }
 

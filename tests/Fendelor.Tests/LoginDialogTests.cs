@@ -1,4 +1,7 @@
 using System.Windows.Forms;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Fendelor.Plugin.RevitPlugin.Application;
 using Fendelor.Plugin.Services;
 using Xunit;
 
@@ -15,11 +18,17 @@ namespace Fendelor.Tests {
             ((Button)Find(form, "Login")).PerformClick();
         }
 
+        static void RunLogin(ExternalCommandData data) {
+            string message = "";
+            new Fendelor.Plugin.RevitPlugin.Commands.Login().Execute(data, ref message, new ElementSet());
+        }
+
         [Fact]
-        public void LogsInAndOut() {
+        public void LogsInAndOutThroughLoginCommand() {
             LoginServices.LogOff();
+            ExternalCommandData data = AddInTests.House();
             string shown = null, nameAfterWrong = "";
-            Services.Modal(() => new Fendelor.Plugin.Views.Login("Revit", null, null).ShowDialog(),
+            Services.Modal(() => RunLogin(data),
                 form => Fill(form, "wrong"),
                 form => {
                     shown = Find(form, "message").Text;
@@ -29,11 +38,13 @@ namespace Fendelor.Tests {
             Assert.Equal("Wrong email or password.", shown);
             Assert.Null(nameAfterWrong);
             Assert.Equal(Services.UserName, LoginServices.GetCurrentUserName());
+            Assert.True(new pbUploadAugeAvailability().IsCommandAvailable(data.Application, new CategorySet()));
 
-            Services.Modal(() => new Fendelor.Plugin.Views.Login("Revit", null, null).ShowDialog(),
+            Services.Modal(() => RunLogin(data),
                 form => ((Button)Find(form, "Logout")).PerformClick());
             Assert.Null(LoginServices.GetCurrentUserName());
             Assert.False(LoginServices.HasToken());
+            Assert.False(new pbUploadAugeAvailability().IsCommandAvailable(data.Application, new CategorySet()));
         }
     }
 }

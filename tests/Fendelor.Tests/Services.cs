@@ -10,7 +10,9 @@ using System.Windows.Forms;
 using Amazon;
 using Amazon.Runtime;
 using Amazon.S3;
+using Autodesk.Revit.UI;
 using Fendelor.Plugin.Services;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Fendelor.Tests {
@@ -30,8 +32,8 @@ namespace Fendelor.Tests {
             moto = Start("moto_server", "-H 127.0.0.1 -p " + motoPort, motoPort);
             server = Start("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FendelorServer.exe") + " " + serverPort, serverPort);
             SettingsServices.urlBase = "http://127.0.0.1:" + serverPort + "/";
-            SettingsServices.partner_token = "YOUR_PARTNER_TOKEN";
-            SettingsServices.plugin_version = "1.1";
+            // The host joins the add-in: App.OnStartup sets the partner token and plug-in version.
+            Autodesk.Revit.Program.StartAddIn(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Fendelor.addin"), new UIControlledApplication());
             S3 = new AmazonS3Client(new BasicAWSCredentials("test", "test"), new AmazonS3Config { RegionEndpoint = RegionEndpoint.USEast1, ForcePathStyle = true });
         }
 
@@ -61,11 +63,24 @@ namespace Fendelor.Tests {
             throw new Exception(fileName + " did not start");
         }
 
-        /// <summary>
-        /// The server's last printed answer to an endpoint.
-        /// </summary>
-        public string LastAnswer(string endpoint) {
+        string LastLine(string endpoint) {
             lock (ServerLog) return ServerLog.Last(line => line.StartsWith(endpoint + " "));
+        }
+
+        /// <summary>
+        /// The body of the last request to an endpoint, as the server printed it.
+        /// </summary>
+        public JObject LastRequest(string endpoint) {
+            string line = LastLine(endpoint);
+            return JObject.Parse(line.Substring(endpoint.Length + 1, line.IndexOf(" -> ") - endpoint.Length - 1));
+        }
+
+        /// <summary>
+        /// The server's last answer to an endpoint, as it printed it.
+        /// </summary>
+        public JObject LastAnswer(string endpoint) {
+            string line = LastLine(endpoint);
+            return JObject.Parse(line.Substring(line.IndexOf(' ', line.IndexOf(" -> ") + 4) + 1));
         }
 
         public long ObjectSize(string key) {

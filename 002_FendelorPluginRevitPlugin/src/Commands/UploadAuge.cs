@@ -241,19 +241,18 @@ namespace Fendelor.Plugin.RevitPlugin.Commands
 
                     // The model id returned is passed on as the upload target below.
                     var model = ModelServices.GetModelId(
-                        ifcFileName: ifcFileName,
-                        pngFileName: Path.GetFileName(pngFileName),
-                        viewName: fileName,
-                        software: "Revit",
-                        version: rvtVer,
-                        versionString: versionInString);
+                        modelFilename: ifcFileName,
+                        thumbFilename: Path.GetFileName(pngFileName),
+                        modelName: fileName,
+                        appName: "Revit",
+                        appVersion: rvtVer,
+                        appLanguage: versionInString);
 
                     ModelServices
                         .UploadFileslS3(
-                            URLupload: model,
-                            ifcFilePath: ifcFilePath,
-                            pngFilePath: pngFileName,
-                            updateProgressBar: null);
+                            modelBucketAccess: model,
+                            IFCcompleteFilePath: ifcFilePath,
+                            imgCompleteFilePath: pngFileName);
 
                         // Only the IFC file is deleted after upload; the PNG stays in the temp
                         // folder.
