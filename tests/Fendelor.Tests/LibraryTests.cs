@@ -1,4 +1,8 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
 using Fendelor.Plugin.Services;
 using PrivoRa.Utils;
 using Xunit;
@@ -22,6 +26,34 @@ namespace Fendelor.Tests {
             Assert.Equal(Services.UserName, LoginServices.GetCurrentUserName());
             LoginServices.LogOff();
             Assert.Null(LoginServices.GetCurrentUserName());
+
+            // A server that answers with an empty body, or not in time, fails the login.
+            Assert.Equal("Erro ao fazer contato com o servidor", Unanswered(true, () => Assert.False(LoginServices.Login(Services.Email, Services.Password)))[0]);
+            Assert.Single(Unanswered(false, () => Assert.False(LoginServices.Login(Services.Email, Services.Password))));
+        }
+
+        /// <summary>
+        /// Points the library, for one action, at a server that answers each request with an empty
+        /// body, or never answers, past a short timeout. Answers the texts of the message boxes.
+        /// </summary>
+        static List<string> Unanswered(bool emptyBody, Action action) {
+            string urlBase = SettingsServices.urlBase;
+            HttpClient client = SettingsServices.AugeClient;
+            HttpListener listener = new HttpListener();
+            SettingsServices.urlBase = "http://127.0.0.1:" + Services.FreePort() + "/";
+            listener.Prefixes.Add(SettingsServices.urlBase);
+            listener.Start();
+            if (emptyBody) {
+                listener.BeginGetContext(result => listener.EndGetContext(result).Response.Close(), null);
+            }
+            SettingsServices.AugeClient = new HttpClient { Timeout = TimeSpan.FromSeconds(1) };
+            try {
+                return Services.Modal(action);
+            } finally {
+                SettingsServices.urlBase = urlBase;
+                SettingsServices.AugeClient = client;
+                listener.Close();
+            }
         }
 
         [Fact]
@@ -33,6 +65,8 @@ namespace Fendelor.Tests {
             } finally {
                 SettingsServices.plugin_version = "1.1";
             }
+            Assert.Equal("Erro ao fazer contato com o servidor", Unanswered(true, () => Assert.False(LoginServices.IsPluginCurrentVersion("Revit")))[0]);
+            Assert.Equal(2, Unanswered(false, () => Assert.False(LoginServices.IsPluginCurrentVersion("Revit"))).Count);
         }
 
         static string TempFile(string name, int size) {
@@ -73,6 +107,13 @@ namespace Fendelor.Tests {
             Assert.StartsWith("Project uploaded successful!", Assert.Single(messages));
             Assert.False(File.Exists(ifc));
             Assert.False(Directory.Exists(Path.ChangeExtension(ifc, null)));
+
+            // An upload that fails keeps the files when the caller asked to keep them.
+            ifc = TempFile("kept.ifc", 300);
+            Directory.CreateDirectory(Path.ChangeExtension(ifc, null));
+            Assert.Single(Services.Modal(() => UploadFileslS3(modelId, "kept.ifc", ifc, Path.Combine(Path.GetTempPath(), "missing.png"), false)));
+            Assert.True(File.Exists(ifc));
+            Assert.True(Directory.Exists(Path.ChangeExtension(ifc, null)));
         }
 
         [Fact]

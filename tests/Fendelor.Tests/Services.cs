@@ -37,7 +37,7 @@ namespace Fendelor.Tests {
             S3 = new AmazonS3Client(new BasicAWSCredentials("test", "test"), new AmazonS3Config { RegionEndpoint = RegionEndpoint.USEast1, ForcePathStyle = true });
         }
 
-        static int FreePort() {
+        public static int FreePort() {
             TcpListener listener = new TcpListener(System.Net.IPAddress.Loopback, 0);
             listener.Start();
             int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;

@@ -196,19 +196,24 @@ namespace Fendelor.Plugin.RevitPlugin.Commands
                         view3D.SetBackground(ViewDisplayBackground.CreateGradient(white, white, white));
 
                         transaction.Commit();
-                        exportarThumbnail(view, pngFilePath, doc);
-
-                        // Second transaction undoes the hiding and background change using the
-                        // same id list.
-                        transaction.Start("Restoring View");
-
-                        if (elementsIdsToHide.Count > 0)
+                        try
                         {
-                            view3D.UnhideElements(elementsIdsToHide);
+                            exportarThumbnail(view, pngFilePath, doc);
                         }
-                        view3D.SetBackground(vdb);
+                        finally
+                        {
+                            // Second transaction undoes the hiding and background change using the
+                            // same id list, also when the thumbnail fails.
+                            transaction.Start("Restoring View");
 
-                        transaction.Commit();
+                            if (elementsIdsToHide.Count > 0)
+                            {
+                                view3D.UnhideElements(elementsIdsToHide);
+                            }
+                            view3D.SetBackground(vdb);
+
+                            transaction.Commit();
+                        }
                     }
                     catch (Exception ex)
                     {
@@ -314,6 +319,7 @@ namespace Fendelor.Plugin.RevitPlugin.Commands
                     Graphics graph = Graphics.FromImage(resizedImage);
                     graph.Clear(System.Drawing.Color.White);
                     graph.DrawImage(image, 0, heightPos, image.Width, image.Height);
+                    graph.Dispose();
                 }
                 else
                 {
@@ -330,9 +336,12 @@ namespace Fendelor.Plugin.RevitPlugin.Commands
                     Graphics graph = Graphics.FromImage(resizedImage);
                     graph.Clear(System.Drawing.Color.White);
                     graph.DrawImage(resizedImage2, widthProp, 0, resizedImage2.Width, resizedImage2.Height);
+                    graph.Dispose();
+                    resizedImage2.Dispose();
                 }
             }
             resizedImage.Save(filepath);
+            resizedImage.Dispose();
         }
     }
 }

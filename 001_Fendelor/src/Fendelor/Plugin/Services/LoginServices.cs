@@ -110,7 +110,7 @@ namespace Fendelor.Plugin.Services
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 string content = SettingsServices.AugeClient.PostAsync(url, stringContent).Result.Content.ReadAsStringAsync().Result;
 
-                if(content[0].ToString() == "<")
+                if(content.Length == 0 || content[0].ToString() == "<")
                 {
                     MessageBox.Show("Erro ao fazer contato com o servidor");
                     MessageBox.Show(content);
@@ -144,9 +144,9 @@ namespace Fendelor.Plugin.Services
                         MessageBox.Show(item.Message + item.HResult.ToString());
                     }
                     StringBuilder mensagem = new StringBuilder();
-                    mensagem.AppendLine(item.InnerException.Message);
-                    mensagem.AppendLine(item.InnerException.HResult.ToString());
-                    mensagem.AppendLine(item.InnerException.StackTrace);
+                    mensagem.AppendLine(item.InnerException?.Message);
+                    mensagem.AppendLine(item.InnerException?.HResult.ToString());
+                    mensagem.AppendLine(item.InnerException?.StackTrace);
                 }
                 return false;
             }
@@ -191,7 +191,7 @@ namespace Fendelor.Plugin.Services
                 System.Net.ServicePointManager.SecurityProtocol = System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 string content = SettingsServices.AugeClient.PostAsync(url, stringContent).Result.Content.ReadAsStringAsync().Result;
 
-                if (content[0].ToString() == "<")
+                if (content.Length == 0 || content[0].ToString() == "<")
                 {
                     MessageBox.Show("Erro ao fazer contato com o servidor");
                     MessageBox.Show(content);
@@ -212,9 +212,9 @@ namespace Fendelor.Plugin.Services
                 {
                     MessageBox.Show(item.Message + item.HResult.ToString());
                     StringBuilder mensagem = new StringBuilder();
-                    mensagem.AppendLine(item.InnerException.Message);
-                    mensagem.AppendLine(item.InnerException.HResult.ToString());
-                    mensagem.AppendLine(item.InnerException.StackTrace);
+                    mensagem.AppendLine(item.InnerException?.Message);
+                    mensagem.AppendLine(item.InnerException?.HResult.ToString());
+                    mensagem.AppendLine(item.InnerException?.StackTrace);
                     MessageBox.Show(mensagem.ToString());
                 }
                 return false;

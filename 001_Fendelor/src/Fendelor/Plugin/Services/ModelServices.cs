@@ -186,8 +186,10 @@ namespace Fendelor.Plugin.Services {
                 }
             } catch (Exception ee) {
                 MessageBox.Show(ee.Message);
-                Utilities.DeleteFiles(IFCcompleteFilePath);
-                Directory.Delete(Path.ChangeExtension(IFCcompleteFilePath, null), true);
+                if (apagarAposUpload) {
+                    Utilities.DeleteFiles(IFCcompleteFilePath);
+                    Directory.Delete(Path.ChangeExtension(IFCcompleteFilePath, null), true);
+                }
             }
         }
     }
