@@ -80,7 +80,7 @@ namespace Fendelor.Tests {
             Assert.True(LoginServices.Login(Services.Email, Services.Password));
             string ifc = TempFile("model.ifc", 1234), png = TempFile("model.png", 567);
             ModelBucketAccess access = GetModelId("model.ifc", "model.png", "House-3D", "Revit", "2023", "English_USA");
-            var messages = Services.Modal(() => UploadFileslS3(access, ifc, png));
+            var messages = Services.Modal(() => UploadFilesS3(access, ifc, png));
             Assert.Equal(1234, services.ObjectSize(access.modelPath));
             Assert.Equal(567, services.ObjectSize(access.thumbPath));
             Assert.True((bool)services.LastAnswer("files_uploaded")["success_feedback"]["success"]);
@@ -89,7 +89,7 @@ namespace Fendelor.Tests {
             // A token that is no longer the owner's is refused, and the user told to log in again.
             access = GetModelId("model.ifc", "model.png", "House-3D", "Revit", "2023", "English_USA");
             SettingsServices.currentUser.token = "stale";
-            messages = Services.Modal(() => UploadFileslS3(access, ifc, png));
+            messages = Services.Modal(() => UploadFilesS3(access, ifc, png));
             Assert.Equal("wrong_user_token", (string)services.LastAnswer("files_uploaded")["success_feedback"]["message"]);
             Assert.Equal("The login is not the same, please make login again and resend.", Assert.Single(messages));
         }
@@ -100,7 +100,7 @@ namespace Fendelor.Tests {
             string ifc = TempFile("old.ifc", 300), png = TempFile("old.png", 40);
             Directory.CreateDirectory(Path.ChangeExtension(ifc, null));
             string modelId = GetModelId("old.ifc", "old.png", "Old-3D", "Revit", "2023", "English_USA").modelId;
-            var messages = Services.Modal(() => UploadFileslS3(modelId, "old.ifc", ifc, png, true));
+            var messages = Services.Modal(() => UploadFilesS3(modelId, "old.ifc", ifc, png, true));
             string folder = Utilities.GetKeyDate() + modelId + "/";
             Assert.Equal(300, services.ObjectSize(folder + "old.ifc"));
             Assert.Equal(40, services.ObjectSize(folder + "old.png"));
@@ -111,7 +111,7 @@ namespace Fendelor.Tests {
             // An upload that fails keeps the files when the caller asked to keep them.
             ifc = TempFile("kept.ifc", 300);
             Directory.CreateDirectory(Path.ChangeExtension(ifc, null));
-            Assert.Single(Services.Modal(() => UploadFileslS3(modelId, "kept.ifc", ifc, Path.Combine(Path.GetTempPath(), "missing.png"), false)));
+            Assert.Single(Services.Modal(() => UploadFilesS3(modelId, "kept.ifc", ifc, Path.Combine(Path.GetTempPath(), "missing.png"), false)));
             Assert.True(File.Exists(ifc));
             Assert.True(Directory.Exists(Path.ChangeExtension(ifc, null)));
         }

@@ -64,14 +64,14 @@ namespace Fendelor.Plugin.RevitPlugin.Commands
                 if (app.Language != LanguageType.English_USA &&
                     app.Language != LanguageType.English_GB)
                 {
-                    TaskDialog newtDialog = new TaskDialog("Error");
-                    newtDialog.Title = "Error.";
-                    newtDialog.MainContent = "Please change your Revit Language to English, there is a known bug in IFC export in other languages.";
-                    newtDialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "For more info, click here!");
+                    TaskDialog newDialog = new TaskDialog("Error");
+                    newDialog.Title = "Error.";
+                    newDialog.MainContent = "Please change your Revit Language to English, there is a known bug in IFC export in other languages.";
+                    newDialog.AddCommandLink(TaskDialogCommandLinkId.CommandLink1, "For more info, click here!");
 
-                    TaskDialogResult tResult2 = newtDialog.Show();
+                    TaskDialogResult tResult = newDialog.Show();
 
-                    if (TaskDialogResult.CommandLink1 == tResult2)
+                    if (TaskDialogResult.CommandLink1 == tResult)
                     {
                         Process.Start("https://www.youtube.com/results?search_query=how+to+change+revit+language+to+english");
                     }
@@ -242,7 +242,7 @@ namespace Fendelor.Plugin.RevitPlugin.Commands
                     // Upload
                     try
                     {
-                        string versionInString = Convert.ToString(app.Language);
+                        string languageInString = Convert.ToString(app.Language);
 
                     // The model id returned is passed on as the upload target below.
                     var model = ModelServices.GetModelId(
@@ -251,10 +251,10 @@ namespace Fendelor.Plugin.RevitPlugin.Commands
                         modelName: fileName,
                         appName: "Revit",
                         appVersion: rvtVer,
-                        appLanguage: versionInString);
+                        appLanguage: languageInString);
 
                     ModelServices
-                        .UploadFileslS3(
+                        .UploadFilesS3(
                             modelBucketAccess: model,
                             IFCcompleteFilePath: ifcFilePath,
                             imgCompleteFilePath: pngFileName);

@@ -28,19 +28,19 @@ namespace Fendelor.Plugin.Services {
             public string s3Key;
             public string s3Secret;
             public string s3Token;
-            public string s3Experies;
+            public string s3Expires;
             public string modelPath;
             public string thumbPath;
             public SuccessFeedback successFeedback;
 
-            public ModelBucketAccess(string modelId, string s3Region, string s3Bucket, string s3Key, string s3Secret, string s3Token, string s3Experies, string modelPath, string thumbPath, SuccessFeedback successFeedback) {
+            public ModelBucketAccess(string modelId, string s3Region, string s3Bucket, string s3Key, string s3Secret, string s3Token, string s3Expires, string modelPath, string thumbPath, SuccessFeedback successFeedback) {
                 this.modelId = modelId;
                 this.s3Region = s3Region;
                 this.s3Bucket = s3Bucket;
                 this.s3Key = s3Key;
                 this.s3Secret = s3Secret;
                 this.s3Token = s3Token;
-                this.s3Experies = s3Experies;
+                this.s3Expires = s3Expires;
                 this.modelPath = modelPath;
                 this.thumbPath = thumbPath;
                 this.successFeedback = successFeedback;
@@ -72,7 +72,7 @@ namespace Fendelor.Plugin.Services {
                                            s3Key: obj["s3_key"].ToString(),
                                            s3Secret: obj["s3_secret"].ToString(),
                                            s3Token: obj["s3_token"].ToString(),
-                                           s3Experies: obj["s3_expires"].ToString(),
+                                           s3Expires: obj["s3_expires"].ToString(),
                                            modelPath: obj["model_path"].ToString(),
                                            thumbPath: obj["thumb_path"].ToString(),
                                            successFeedback: null);
@@ -104,7 +104,7 @@ namespace Fendelor.Plugin.Services {
             return new SuccessFeedback(success, message);
         }
 
-        public static void UploadFileslS3(ModelBucketAccess modelBucketAccess, string IFCcompleteFilePath, string imgCompleteFilePath) {
+        public static void UploadFilesS3(ModelBucketAccess modelBucketAccess, string IFCcompleteFilePath, string imgCompleteFilePath) {
             string modelId = modelBucketAccess.modelId.ToString();
             string s3Region = modelBucketAccess.s3Region;
             string s3Bucket = modelBucketAccess.s3Bucket;
@@ -147,7 +147,7 @@ namespace Fendelor.Plugin.Services {
             MessageBox.Show(successFeedback.message, "Fendelor");
         }
 
-        public static void UploadFileslS3(string modelId, string IFCcompleteFileName, string IFCcompleteFilePath, string imgCompleteFilePath, bool apagarAposUpload) {
+        public static void UploadFilesS3(string modelId, string IFCcompleteFileName, string IFCcompleteFilePath, string imgCompleteFilePath, bool apagarAposUpload) {
             try {
                 string s3Region = "us-east-1";
                 string s3Bucket = "upload.example";
