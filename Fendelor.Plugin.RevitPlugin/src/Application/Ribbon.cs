@@ -38,7 +38,7 @@ namespace Fendelor.Plugin.RevitPlugin.Application
             pbLogin.SetContextualHelp(ch);
             BitmapImage pbLoginImage = new BitmapImage(new Uri(@"pack://application:,,,/Fendelor.Plugin.RevitPlugin;component/Resources/Icons/login.png"));
             pbLogin.LargeImage = pbLoginImage;
-            painel.AddItem(pbLogin as RibbonItemData);
+            painel.AddItem(pbLogin);
 
         }
 
@@ -55,7 +55,7 @@ namespace Fendelor.Plugin.RevitPlugin.Application
             pbUploadAuge.AvailabilityClassName = "Fendelor.Plugin.RevitPlugin.Application.pbUploadAugeAvailability";
             ContextualHelp ch = new ContextualHelp(ContextualHelpType.Url, "https://fendelor.example/");
             pbUploadAuge.SetContextualHelp(ch);
-            painel.AddItem(pbUploadAuge as RibbonItemData);
+            painel.AddItem(pbUploadAuge);
         }
 
         public static void CreatePanelSobre()
@@ -68,7 +68,7 @@ namespace Fendelor.Plugin.RevitPlugin.Application
             pbSobreAuge.LargeImage = pbSobreAugeImage;
             ContextualHelp ch = new ContextualHelp(ContextualHelpType.Url, "https://fendelor.example/");
             pbSobreAuge.SetContextualHelp(ch);
-            painel.AddItem(pbSobreAuge as RibbonItemData);
+            painel.AddItem(pbSobreAuge);
         }
 
         /// <summary>
@@ -77,7 +77,7 @@ namespace Fendelor.Plugin.RevitPlugin.Application
         /// </summary>
         public static void ChangeRibbonButtonText(string RibbonTabName, string RibbonPanelName, string RibbonItemName, string RibbonItemNewText)
         {
-            IList<RibbonPanel> listPanels = (IList<RibbonPanel>)App.application.GetRibbonPanels(RibbonTabName);
+            IList<RibbonPanel> listPanels = App.application.GetRibbonPanels(RibbonTabName);
             foreach (RibbonPanel panel in listPanels)
             {
                 if (panel.Name == RibbonPanelName)

@@ -97,13 +97,11 @@ namespace Fendelor.Plugin.Services
             try
             {
                 string url = SettingsServices.urlBase + "user_login";
-                var plug = "1";
-
                 dynamic json_account = new
                 {
                     email = email,
                     password = password,
-                    plug = plug
+                    plug = "1"
                 };
 
                 var stringContent = new StringContent(JsonConvert.SerializeObject(json_account), Encoding.UTF8, "application/json");

@@ -7,7 +7,6 @@ using System.IO;
 using System.Net.Http;
 using System.Text;
 using System.Windows.Forms;
-using static Fendelor.Plugin.Services.ModelServices;
 
 namespace Fendelor.Plugin.Services {
     public class ModelServices {
@@ -105,16 +104,14 @@ namespace Fendelor.Plugin.Services {
         }
 
         public static void UploadFilesS3(ModelBucketAccess modelBucketAccess, string IFCcompleteFilePath, string imgCompleteFilePath) {
-            string modelId = modelBucketAccess.modelId.ToString();
+            string modelId = modelBucketAccess.modelId;
             string s3Region = modelBucketAccess.s3Region;
             string s3Bucket = modelBucketAccess.s3Bucket;
             string s3Key = modelBucketAccess.s3Key;
             string s3Secret = modelBucketAccess.s3Secret;
             string s3Token = modelBucketAccess.s3Token;
             string modelPath = modelBucketAccess.modelPath;
-            string IFCcompleteFileName = modelPath;
             string thumbPath = modelBucketAccess.thumbPath;
-            string imgCompleteFileName = thumbPath;
 
             S3UploadForm formIFC = new S3UploadForm(IFCcompleteFilePath, modelPath, s3Region, s3Bucket, s3Key, s3Secret, s3Token);
             UploadResponse uploadIFC = formIFC.upload();
@@ -123,17 +120,16 @@ namespace Fendelor.Plugin.Services {
             string thumbFilename = string.Empty;
             int thumbFileSize = 0;
             if (imgCompleteFilePath != null && !string.IsNullOrEmpty(imgCompleteFilePath)) {
-                thumbFilename = Path.ChangeExtension(imgCompleteFileName, "png");
-                string fileImgKeyServer = Path.ChangeExtension(thumbPath, "png");
+                thumbFilename = Path.ChangeExtension(thumbPath, "png");
 
-                S3UploadForm formImg = new S3UploadForm(imgCompleteFilePath, fileImgKeyServer, s3Region, s3Bucket, s3Key, s3Secret, s3Token);
+                S3UploadForm formImg = new S3UploadForm(imgCompleteFilePath, thumbFilename, s3Region, s3Bucket, s3Key, s3Secret, s3Token);
                 UploadResponse uploadImg = formImg.upload();
                 thumbFileSize = (int)uploadImg.TotalBytes;
             }
 
-            SuccessFeedback successFeedback = ModelUploaded(IFCcompleteFileName, modelId, fileSizeIFC, thumbFilename, thumbFileSize);
+            SuccessFeedback successFeedback = ModelUploaded(modelPath, modelId, fileSizeIFC, thumbFilename, thumbFileSize);
             if (!successFeedback.success) {
-                successFeedback = ModelUploaded(IFCcompleteFileName, modelId, fileSizeIFC, thumbFilename, thumbFileSize);
+                successFeedback = ModelUploaded(modelPath, modelId, fileSizeIFC, thumbFilename, thumbFileSize);
             }
             if (successFeedback.success) {
                 MessageBox.Show("Your project was successfully uploaded!\nYou’ll receive an e-mail as soon as its available for viewing.\nLarger projects may take a while to process.", "Fendelor");
@@ -155,24 +151,21 @@ namespace Fendelor.Plugin.Services {
                 string s3Secret = "S3_SECRET_PLACEHOLDER";
                 string s3Token = "S3_TOKEN_PLACEHOLDER";
                 string IFCkeyServer = Utilities.GetKeyDate() + modelId + "/" + IFCcompleteFileName;
-                string fileIFCKeyServer = IFCkeyServer;
 
                 S3UploadForm formIFC = new S3UploadForm(IFCcompleteFilePath, IFCkeyServer, s3Region, s3Bucket, s3Key, s3Secret, s3Token);
                 UploadResponse uploadIFC = formIFC.upload();
                 int fileSizeIFC = (int)uploadIFC.TotalBytes;
 
 
-                string fileKeyProjectImg = Path.ChangeExtension(fileIFCKeyServer, "png");
-                string imgCompleteFileName = Path.GetFileName(imgCompleteFilePath);
                 string imgKeyServer = Path.ChangeExtension(IFCkeyServer, "png");
 
                 S3UploadForm formImg = new S3UploadForm(imgCompleteFilePath, imgKeyServer, s3Region, s3Bucket, s3Key, s3Secret, s3Token);
                 UploadResponse uploadImg = formImg.upload();
                 int fileSizeImg = (int)uploadImg.TotalBytes;
 
-                SuccessFeedback successFeedback = ModelUploaded(fileIFCKeyServer, modelId, fileSizeIFC, fileKeyProjectImg, fileSizeImg);
+                SuccessFeedback successFeedback = ModelUploaded(IFCkeyServer, modelId, fileSizeIFC, imgKeyServer, fileSizeImg);
                 if (!successFeedback.success) {
-                    successFeedback = ModelUploaded(fileIFCKeyServer, modelId, fileSizeIFC, fileKeyProjectImg, fileSizeImg);
+                    successFeedback = ModelUploaded(IFCkeyServer, modelId, fileSizeIFC, imgKeyServer, fileSizeImg);
                 }
                 if (successFeedback.success) {
                     MessageBox.Show("Project uploaded successful!\nYou’ll receive an e-mail as soon as its available for viewing.\nLarger projects may take a while to process.", "Fendelor");
